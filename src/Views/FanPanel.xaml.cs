@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SwitchBotWin.Views;
+
+public partial class FanPanel : UserControl
+{
+    public FanPanel()
+    {
+        InitializeComponent();
+    }
+}

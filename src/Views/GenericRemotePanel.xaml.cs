@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SwitchBotWin.Views;
+
+public partial class GenericRemotePanel : UserControl
+{
+    public GenericRemotePanel()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SwitchBotWin.Views;
+
+public partial class LightPanel : UserControl
+{
+    public LightPanel()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SwitchBotWin.Views
+{
+    public partial class TvPanel : UserControl
+    {
+        public TvPanel()
+        {
+            InitializeComponent();
+        }
+    }
+}
