@@ -1,7 +1,7 @@
 /*
  * Snapshot of both device lists with a last-updated time, plus optional user ordering of
- * categories and of device IDs within each category. The ordering properties are nullable, so JSON
- * without those keys leaves them null, while the two lists start empty.
+ * categories and of device IDs within each category. All start filled: the lists and the order map
+ * empty, the category order with the default categories.
  */
 using System.Text.Json.Serialization;
 
@@ -25,11 +25,11 @@ public class DeviceCache
     /// ユーザー定義のデバイス表示順序。カテゴリ名をキー、値はデバイスIDのリスト。
     /// </summary>
     [JsonPropertyName("deviceOrder")]
-    public Dictionary<string, List<string>>? DeviceOrder { get; set; }
+    public Dictionary<string, List<string>> DeviceOrder { get; set; } = new();
 
     /// <summary>
     /// ユーザー定義のカテゴリ表示順序。カテゴリ名のリスト。
     /// </summary>
     [JsonPropertyName("categoryOrder")]
-    public List<string>? CategoryOrder { get; set; }
+    public List<string> CategoryOrder { get; set; } = new() { "remotes", "sensors", "physical", "macros", "system" };
 }

@@ -74,7 +74,7 @@ public class SettingsManager : ISettingsManager
     /// <summary>
     /// 保存されたトークンとシークレットを読み込む
     /// </summary>
-    public (string token, string secret)? Load()
+    public (string Token, string Secret)? Load()
     {
         lock (_settingsLock)
         {

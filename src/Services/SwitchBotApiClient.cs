@@ -30,7 +30,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
     private readonly HttpClient _httpClient;
     private readonly string _token;
     private readonly string _secret;
-    private const string BaseUrl = "https://api.switch-bot.com";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SWITCHBOT_API_BASE_URL") ?? "https://api.switch-bot.com";
 
     // J-6: JsonOptions は JsonOptionsProvider の共通インスタンスを参照
     private static readonly JsonSerializerOptions JsonOptions = JsonOptionsProvider.ApiOptions;
@@ -64,7 +64,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
     {
         // A fresh signature, timestamp and nonce are made on every call, so each retried attempt
         // is signed anew rather than reusing old headers.
-        var (sign, timestamp, nonce) = Helpers.AuthHelper.GenerateAuthHeaders(_token, _secret);
+        var (sign, timestamp, nonce) = AuthHelper.GenerateAuthHeaders(_token, _secret);
 
         // The request is disposed when this method returns, but the response is handed back, and
         // each caller disposes it with its own using.
@@ -95,7 +95,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
     private DateTime _apiCallCountDate = DateTime.UtcNow.Date;
     private readonly object _countLock = new();
     private static string CountFilePath =>
-        Path.Combine(Helpers.AppConstants.AppDataDir, "api_count.json");
+        Path.Combine(AppConstants.AppDataDir, "api_count.json");
 
     public int ApiCallCount
     {
@@ -139,7 +139,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
             {
                 if (!System.IO.File.Exists(CountFilePath)) return;
                 // CQ-13: FileHelper 共通 retry を使用
-                var json = Helpers.FileHelper.ExecuteWithFileRetry(() => System.IO.File.ReadAllText(CountFilePath, Encoding.UTF8));
+                var json = FileHelper.ExecuteWithFileRetry(() => System.IO.File.ReadAllText(CountFilePath, Encoding.UTF8));
                 var doc  = JsonSerializer.Deserialize<JsonElement>(json);
                 var date = DateTime.Parse(doc.GetProperty("date").GetString()!).Date;
                 if (date == DateTime.UtcNow.Date)
@@ -198,7 +198,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
             lock (_countLock) { count = _apiCallCount; date = _apiCallCountDate; }
             var json = JsonSerializer.Serialize(new { count, date = date.ToString("yyyy-MM-dd") });
             // CQ-13: FileHelper に統一
-            Helpers.FileHelper.WriteAtomically(CountFilePath, json);
+            FileHelper.WriteAtomically(CountFilePath, json);
         }
         catch { }
     }

@@ -152,9 +152,8 @@ namespace SwitchBotWin.ViewModels
             try
             {
                 var macro = _macroManager.CreateMacro("新しいマクロ");
-                // Only Macros gains the item here; FilteredMacros changes on the next ApplyFilter
-                // call.
                 Macros.Add(macro);
+                ApplyFilter(_currentFilterType);
                 SelectedMacro = macro;
             }
             catch (Exception ex)
@@ -181,6 +180,7 @@ namespace SwitchBotWin.ViewModels
                 }
 
                 Macros.Remove(macro);
+                ApplyFilter(_currentFilterType);
                 // Ids are compared, so the selection is cleared even if it holds a different
                 // instance of the same macro.
                 if (SelectedMacro?.Id == macro.Id)

@@ -16,10 +16,10 @@ public interface ISwitchBotApiClient
     Task<ApiResponse?> SendCommandAsync(string deviceId, CommandRequest command);
     Task<DeviceStatusResponse?> GetDeviceStatusAsync(string deviceId);
     /// <summary>
-    /// Reports the outcome as a success flag, message and status code instead of a nullable
+    /// Reports the outcome as a success flag, message and device count instead of a nullable
     /// response object.
     /// </summary>
-    Task<(bool Success, string Message, int StatusCode)> TestConnectionAsync();
+    Task<(bool Success, string Message, int DeviceCount)> TestConnectionAsync();
     void LoadApiCallCount();
     void SaveApiCallCount();
 }
