@@ -54,10 +54,11 @@ app.Use(async (context, next) =>
     await next();
 });
 
-static JsonObject Reply(int statusCode, string message, JsonNode? body) =>
-    new() { ["statusCode"] = statusCode, ["message"] = message, ["body"] = body ?? new JsonObject() };
+static IResult Reply(int statusCode, string message, JsonNode? body) => Results.Text(
+    new JsonObject { ["statusCode"] = statusCode, ["message"] = message, ["body"] = body ?? new JsonObject() }.ToJsonString(),
+    "application/json");
 
-JsonObject NotFound() => Reply(190, "device not found", null);
+IResult NotFound() => Reply(190, "device not found", null);
 
 app.MapGet("/v1.1/devices", () =>
 {
@@ -68,7 +69,7 @@ app.MapGet("/v1.1/devices", () =>
             ["deviceList"] = new JsonArray(devices.Values.Where(d => !d.Remote).Select(d => (JsonNode)d.Info.DeepClone()).ToArray()),
             ["infraredRemoteList"] = new JsonArray(devices.Values.Where(d => d.Remote).Select(d => (JsonNode)d.Info.DeepClone()).ToArray())
         };
-        return Results.Text(Reply(100, "success", body).ToJsonString(), "application/json");
+        return Reply(100, "success", body);
     }
 });
 
@@ -76,11 +77,11 @@ app.MapGet("/v1.1/devices/{id}/status", (string id) =>
 {
     lock (devices)
     {
-        if (!devices.TryGetValue(id, out var device)) return Results.Text(NotFound().ToJsonString(), "application/json");
+        if (!devices.TryGetValue(id, out var device)) return NotFound();
         var body = device.Status.DeepClone().AsObject();
         body["deviceId"] = id;
         body["deviceType"] = device.Info["deviceType"]?.DeepClone() ?? device.Info["remoteType"]?.DeepClone();
-        return Results.Text(Reply(100, "success", body).ToJsonString(), "application/json");
+        return Reply(100, "success", body);
     }
 });
 
@@ -89,9 +90,9 @@ app.MapPost("/v1.1/devices/{id}/commands", async (string id, HttpRequest request
     var command = (await JsonNode.ParseAsync(request.Body))?.AsObject() ?? new JsonObject();
     lock (devices)
     {
-        if (!devices.TryGetValue(id, out var device)) return Results.Text(NotFound().ToJsonString(), "application/json");
+        if (!devices.TryGetValue(id, out var device)) return NotFound();
         Apply(device.Status, (string?)command["command"] ?? "", command["parameter"]?.ToString() ?? "default");
-        return Results.Text(Reply(100, "success", null).ToJsonString(), "application/json");
+        return Reply(100, "success", null);
     }
 });
 

@@ -9,14 +9,6 @@ namespace SwitchBotWin.Tests;
 
 public class DeviceAndMacroTests : AppDataTest
 {
-    private static async Task<(FakeCloud Cloud, DeviceManager Devices)> RefreshedAsync()
-    {
-        var cloud = new FakeCloud();
-        var devices = new DeviceManager(cloud.Client());
-        await devices.RefreshFromApiAsync();
-        return (cloud, devices);
-    }
-
     [Fact]
     public async Task Refresh_FillsCache_ThatANewManagerLoads()
     {

@@ -52,6 +52,15 @@ public abstract class AppDataTest
         SoundService.Instance = new SilentSound();
     }
 
+    /// <summary>A device manager refreshed from a fake cloud holding FakeCloud.DevicesJson.</summary>
+    protected static async Task<(FakeCloud Cloud, DeviceManager Devices)> RefreshedAsync()
+    {
+        var cloud = new FakeCloud();
+        var devices = new DeviceManager(cloud.Client());
+        await devices.RefreshFromApiAsync();
+        return (cloud, devices);
+    }
+
     private sealed class SilentSound : ISoundService
     {
         public void PlayCommandSound() { }

@@ -13,9 +13,8 @@ public class ViewModelTests : AppDataTest
 {
     private static async Task<(FakeCloud Cloud, DeviceManager Devices, InfraredRemoteDevice Remote)> RemoteAsync(string id)
     {
-        var cloud = new FakeCloud();
-        var devices = new DeviceManager(cloud.Client());
-        var remote = (await devices.RefreshFromApiAsync()).Single(d => d.DeviceId == id);
+        var (cloud, devices) = await RefreshedAsync();
+        var remote = devices.LoadFromCache().Single(d => d.DeviceId == id);
         cloud.Respond = (_, _) => FakeCloud.Json("""{"statusCode":100,"message":"success","body":{}}""");
         return (cloud, devices, remote);
     }
