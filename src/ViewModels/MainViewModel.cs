@@ -52,6 +52,8 @@ public class MainViewModel : BaseViewModel, IEditModeAware
     public string LastUpdatedText => _deviceManager.GetLastUpdated() is DateTime t
         ? $"最終更新: {t.ToLocalTime():yyyy/MM/dd HH:mm}" : "最終更新: なし";
 
+    public string LatestAcStatusText => AcStatusHelper.FormatStatus(_deviceManager.GetLatestAcStatus()!);
+
     public InfraredRemoteDevice? SelectedRemote { get; private set; }
 
     private SwitchBotDevice? _selectedPhysicalDevice;
@@ -97,6 +99,7 @@ public class MainViewModel : BaseViewModel, IEditModeAware
         _filterService = filterService;
         _windowStateManager = windowStateManager;
         _onStatusUpdate = message => StatusMessage = message;
+        _deviceManager.AcStatusUpdated += _ => OnPropertyChanged(nameof(LatestAcStatusText));
 
         _allRemotes = _deviceManager.LoadFromCache();
         _allPhysical = _deviceManager.GetPhysicalDevicesFromCache();

@@ -25,14 +25,19 @@ public class ViewModelTests : AppDataTest
         var (cloud, devices, remote) = await RemoteAsync("AC01");
         string? status = null;
         var vm = new AirConditionerViewModel(remote, cloud.Client(), devices, s => status = s);
+        DeviceLastState? raised = null;
+        devices.AcStatusUpdated += state => raised = state;
         vm.SelectedMode = AcMode.Heat;
+        vm.SelectedFanSpeed = FanSpeed.High;
         vm.IncreaseTemperatureCommand.Execute(null);
 
         await ((IAsyncRelayCommand)vm.SendSettingsCommand).ExecuteAsync(null);
 
-        Assert.Contains($"\"parameter\":\"{vm.Temperature},{(int)AcMode.Heat},{(int)vm.SelectedFanSpeed},on\"", cloud.Requests.Last().Body);
+        Assert.Contains($"\"parameter\":\"{vm.Temperature},{(int)AcMode.Heat},{(int)FanSpeed.High},on\"", cloud.Requests.Last().Body);
         Assert.True(vm.IsPowerOn);
         Assert.Equal("✓ 送信成功", status);
+        Assert.NotNull(raised);
+        Assert.Equal($"暖房   {vm.Temperature}℃   強", AcStatusHelper.FormatStatus(devices.GetLatestAcStatus()!));
         var reopened = new AirConditionerViewModel(new DeviceManager(cloud.Client()).LoadFromCache()[0], cloud.Client(), devices);
         Assert.Equal(vm.Temperature, reopened.Temperature);
         Assert.Equal(AcMode.Heat, reopened.SelectedMode);
