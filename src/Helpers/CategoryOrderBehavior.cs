@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -39,14 +40,17 @@ namespace SwitchBotWin.Helpers
         public static void SetOrderSource(DependencyObject obj, IEnumerable value) =>
             obj.SetValue(OrderSourceProperty, value);
 
+        private static readonly ConditionalWeakTable<Panel, NotifyCollectionChangedEventHandler> OrderHandlers = new();
+
         private static void OnOrderSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is not Panel panel) return;
 
+            var handler = OrderHandlers.GetValue(panel, p => (_, _) => ApplyOrder(p));
             if (e.OldValue is INotifyCollectionChanged oldNotify)
-                oldNotify.CollectionChanged -= (_, _) => ApplyOrder(panel);
+                oldNotify.CollectionChanged -= handler;
             if (e.NewValue is INotifyCollectionChanged newNotify)
-                newNotify.CollectionChanged += (_, _) => ApplyOrder(panel);
+                newNotify.CollectionChanged += handler;
 
             ApplyOrder(panel);
         }

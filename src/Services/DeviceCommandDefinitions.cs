@@ -70,10 +70,10 @@ namespace SwitchBotWin.Services
                     break;
 
                 case "Air Conditioner":
-                    list.Add(new CommandDefinition { DisplayName = "冷房", Icon = "❄", Command = "setAll", Parameter = "25,1,1,on" });
-                    list.Add(new CommandDefinition { DisplayName = "暖房", Icon = "☀", Command = "setAll", Parameter = "25,2,1,on" });
+                    list.Add(new CommandDefinition { DisplayName = "冷房", Icon = "❄", Command = "setAll", Parameter = "25,2,1,on" });
+                    list.Add(new CommandDefinition { DisplayName = "暖房", Icon = "☀", Command = "setAll", Parameter = "25,5,1,on" });
                     list.Add(new CommandDefinition { DisplayName = "除湿", Icon = "💧", Command = "setAll", Parameter = "25,3,1,on" });
-                    list.Add(new CommandDefinition { DisplayName = "自動", Icon = "🅰", Command = "setAll", Parameter = "25,4,1,on" });
+                    list.Add(new CommandDefinition { DisplayName = "自動", Icon = "🅰", Command = "setAll", Parameter = "25,1,1,on" });
                     list.Add(DefaultOnCommand);
                     list.Add(DefaultOffCommand);
                     break;
@@ -93,7 +93,7 @@ namespace SwitchBotWin.Services
                 case "Fan":
                     list.Add(DefaultOnCommand);
                     list.Add(DefaultOffCommand);
-                    list.Add(new CommandDefinition { DisplayName = "風量UP", Icon = "💨", Command = "swing" });
+                    list.Add(new CommandDefinition { DisplayName = "風量UP", Icon = "💨", Command = "highSpeed" });
                     break;
 
                 case "Speaker":

@@ -116,7 +116,7 @@ namespace SwitchBotWin.Services
                         _orderMapCache.Clear();
                     }
 
-                    return _cache?.InfraredRemotes ?? new List<InfraredRemoteDevice>();
+                    return _cache?.InfraredRemotes.ToList() ?? new List<InfraredRemoteDevice>();
                 }
             }
         }

@@ -548,7 +548,7 @@ public class MacroEditorViewModel : BaseViewModel, IDisposable
                 // コマンドリストから一致するアイテムを選択
                 SelectedCommandItem = AvailableCommands.FirstOrDefault(c => c.Command == cmdName && c.Parameter == paramValue);
                 
-                if (SelectedCommandItem == null)
+                if (SelectedCommandItem == null || !IsGenericDeviceSelected)
                 {
                     AddCommandName = cmdName;
                     AddCommandParameter = paramValue;
@@ -641,6 +641,7 @@ public class MacroEditorViewModel : BaseViewModel, IDisposable
 
     private void SelectTvCommand(object? parameter)
     {
+        if (parameter is CommandDefinition preset) parameter = $"{preset.Command}:{preset.Parameter}";
         if (parameter is string cmdStr)
         {
             // Split preset format "command:parameter"

@@ -111,6 +111,11 @@ public class DeviceAndMacroTests : AppDataTest
         Assert.Equal("/v1.1/devices/AC01/commands", request.RequestUri!.AbsolutePath);
         Assert.Contains("26,2,3,on", body);
         Assert.Equal(26, devices.GetLatestAcStatus()!.Temperature);
+        foreach (var preset in DeviceCommandDefinitions.GetCommandsForDeviceType(RemoteType.AirConditioner).Where(c => c.Command == "setAll"))
+        {
+            await macros.ExecuteVirtualMacroAsync(new Macro { Name = preset.DisplayName, Steps = { new MacroStep { Type = MacroStepType.Command, DeviceId = "AC01", Command = preset.Command, Parameter = preset.Parameter } } });
+            Assert.StartsWith(preset.DisplayName, AcStatusHelper.FormatStatus(devices.GetLatestAcStatus()!));
+        }
         Assert.True(macros.DeleteMacro(macro.Id));
         Assert.Empty(new MacroManager(cloud.Client(), devices).LoadMacros());
     }
