@@ -8,7 +8,7 @@ using System.Windows.Controls;
 namespace SwitchBotWin.Helpers
 {
     /// <summary>
-    /// C-2: ItemsControl の Items 順序を別のコレクション（ViewModel の CategoryOrder）に
+    /// ItemsControl の Items 順序を別のコレクション（ViewModel の CategoryOrder）に
     /// 基づいて ItemsControl 側で再配列する添付プロパティ。
     /// CategoryKey 添付プロパティを持つ要素を並べ替え、持たない要素は末尾に残します。
     /// </summary>

@@ -32,7 +32,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
     private readonly string _secret;
     private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SWITCHBOT_API_BASE_URL") ?? "https://api.switch-bot.com";
 
-    // J-6: JsonOptions は JsonOptionsProvider の共通インスタンスを参照
+    // JsonOptions は JsonOptionsProvider の共通インスタンスを参照
     private static readonly JsonSerializerOptions JsonOptions = JsonOptionsProvider.ApiOptions;
 
     public SwitchBotApiClient(string token, string secret)
@@ -57,7 +57,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
     }
 
     /// <summary>
-    /// 認証ヘッダー付き共通送信処理（T-15）— GET/POST両対応
+    /// 認証ヘッダー付き共通送信処理 — GET/POST両対応
     /// </summary>
     private async Task<HttpResponseMessage> SendAuthenticatedRequestAsync(
         HttpMethod method, string endpoint, string? jsonBody = null)
@@ -138,7 +138,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
             try
             {
                 if (!System.IO.File.Exists(CountFilePath)) return;
-                // CQ-13: FileHelper 共通 retry を使用
+                // FileHelper 共通 retry を使用
                 var json = FileHelper.ExecuteWithFileRetry(() => System.IO.File.ReadAllText(CountFilePath, Encoding.UTF8));
                 var doc  = JsonSerializer.Deserialize<JsonElement>(json);
                 var date = DateTime.Parse(doc.GetProperty("date").GetString()!).Date;
@@ -197,7 +197,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
             int count; DateTime date;
             lock (_countLock) { count = _apiCallCount; date = _apiCallCountDate; }
             var json = JsonSerializer.Serialize(new { count, date = date.ToString("yyyy-MM-dd") });
-            // CQ-13: FileHelper に統一
+            // FileHelper に統一
             FileHelper.WriteAtomically(CountFilePath, json);
         }
         catch { }

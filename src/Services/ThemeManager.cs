@@ -35,7 +35,7 @@ public class ThemeManager : IDisposable
     private UserPreferenceChangedEventHandler? _handler;
 
     /// <summary>
-    /// V6-11: テーマが変更されたときに発生するイベント。
+    /// テーマが変更されたときに発生するイベント。
     /// true: ダークモード, false: ライトモード
     /// </summary>
     public event Action<bool>? ThemeChanged;
@@ -136,14 +136,14 @@ public class ThemeManager : IDisposable
         // 新しいテーマを追加
         dicts.Add(new ResourceDictionary { Source = newUri });
 
-        // 古いテーマを削除し trailing snapshot（§2.6 L-4）
+        // 古いテーマを削除
         foreach (var d in dicts.Where(d => d.Source != null && d.Source != newUri &&
                     (d.Source == DarkThemeUri || d.Source == LightThemeUri)).ToList())
         {
             dicts.Remove(d);
         }
 
-        // V6-11: イベントを発生させて他のウィンドウに通知
+        // イベントを発生させて他のウィンドウに通知
         ThemeChanged?.Invoke(!isLight);
     }
 }

@@ -8,7 +8,7 @@ using SwitchBotWin.Models;
 namespace SwitchBotWin.Services;
 
 /// <summary>
-/// ディスプレイ構成が変わった後の MainWindow 配置計算 (L-11)。
+/// ディスプレイ構成が変わった後の MainWindow 配置計算。
 /// 保存位置がモニタ上に見えない場合は現在の作業領域の中央へ戻す。
 /// </summary>
 internal static class WindowPlacement

@@ -12,7 +12,7 @@ using SwitchBotWin.Helpers;
 namespace SwitchBotWin.Services;
 
 /// <summary>
-/// T5-5: ウィンドウ位置とサイドバー幅の保存/読み込みサービス
+/// ウィンドウ位置とサイドバー幅の保存/読み込みサービス
 /// </summary>
 public class WindowStateManager
 {
