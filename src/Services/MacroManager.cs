@@ -38,7 +38,7 @@ public class MacroManager : IMacroManager
     private static string MacroFilePath =>
         Path.Combine(AppConstants.AppDataDir, "macros.json");
 
-    // Lee el estado de ejecución bajo lock para evitar data race con ExecuteVirtualMacroAsync
+    // ExecuteVirtualMacroAsync とのデータ競合を避けるため、実行状態はロック内で読む
     public bool IsExecuting { get { lock (_executionLock) return _executionCts is not null; } }
 
     private static readonly JsonSerializerOptions JsonOptions = JsonOptionsProvider.ReadWriteOptions;
@@ -276,9 +276,8 @@ public class MacroManager : IMacroManager
         var steps = macro.Steps.ToArray();
 
         // キャンセル検査と _executionCts 設定を1つのロック内でアトミックに行い、
-        // 二重実行のレースを防ぐ。Chequeo (IsExecuting == false) a través de
-        // _executionCts mismo dentro de lock = single source of truth,
-        // sin otro flag que pueda divergir.
+        // 二重実行のレースを防ぐ。実行中かどうかはロック内の _executionCts だけで判定し、
+        // 食い違いうる別のフラグは持たない。
         CancellationTokenSource newCts;
         lock (_executionLock)
         {
