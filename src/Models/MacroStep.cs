@@ -228,8 +228,8 @@ public class MacroCondition
             "<" => actual < exp,
             ">=" => actual >= exp,
             "<=" => actual <= exp,
-            "==" => Math.Abs(actual - exp) < 0.01,
-            "!=" => Math.Abs(actual - exp) >= 0.01,
+            "==" => Math.Abs(actual - exp) < AppConstants.DoubleComparisonEpsilon,
+            "!=" => Math.Abs(actual - exp) >= AppConstants.DoubleComparisonEpsilon,
             _ => false,
         };
     }

@@ -382,7 +382,7 @@ public class MacroManager : IMacroManager
                 // continue before this point and add no gap.
                 if (i < totalSteps - 1 && steps[i + 1].Type != MacroStepType.Delay)
                 {
-                    await Task.Delay(200, token);
+                    await Task.Delay(AppConstants.MacroMinStepIntervalMs, token);
                 }
             }
 

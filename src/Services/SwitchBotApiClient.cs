@@ -41,7 +41,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
         _secret = secret;
         _httpClient = new HttpClient
         {
-            Timeout = TimeSpan.FromSeconds(30)
+            Timeout = TimeSpan.FromSeconds(AppConstants.HttpTimeoutSeconds)
         };
     }
 
@@ -52,7 +52,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
         _secret = secret;
         _httpClient = new HttpClient(handler)
         {
-            Timeout = TimeSpan.FromSeconds(30)
+            Timeout = TimeSpan.FromSeconds(AppConstants.HttpTimeoutSeconds)
         };
     }
 
@@ -119,8 +119,8 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
     /// Initial figures that the first response carrying rate-limit headers replaces; a reply
     /// without those headers leaves the last values in place.
     /// </summary>
-    private int _remainingApiCalls = 10000;
-    private int _dailyApiLimit = 10000;
+    private int _remainingApiCalls = AppConstants.DailyApiLimit;
+    private int _dailyApiLimit = AppConstants.DailyApiLimit;
     private readonly object _rateLimitLock = new();
 
     public int RemainingApiCalls { get { lock (_rateLimitLock) return _remainingApiCalls; } }
@@ -317,7 +317,7 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
     /// fails, 2 and 2 s; attempt 3 fails, 3 and 4 s. Attempt 4's failure passes the filter no
     /// longer and propagates. That gives at most four attempts and seven seconds of waiting.
     /// </summary>
-    private static async Task<T> ExecuteWithRetryAsync<T>(Func<Task<T>> action, int maxRetries = 3)
+    private static async Task<T> ExecuteWithRetryAsync<T>(Func<Task<T>> action, int maxRetries = AppConstants.ApiMaxRetries)
     {
         int retryCount = 0;
         while (true)

@@ -8,6 +8,7 @@
 using CommunityToolkit.Mvvm.Input;
 using SwitchBotWin.Models;
 using SwitchBotWin.Models.Enums;
+using SwitchBotWin.Services;
 using SwitchBotWin.Services.Interfaces;
 
 namespace SwitchBotWin.ViewModels;
@@ -37,7 +38,7 @@ public class AirConditionerViewModel : BaseViewModel
     {
         get => _temperature;
         // Every assignment is clamped, so setting 35 stores 30 and setting 10 stores 16.
-        set => SetProperty(ref _temperature, System.Math.Clamp(value, 16, 30));
+        set => SetProperty(ref _temperature, System.Math.Clamp(value, AppConstants.AcMinTemperature, AppConstants.AcMaxTemperature));
     }
 
     /// <summary>
@@ -102,7 +103,7 @@ public class AirConditionerViewModel : BaseViewModel
         {
             // Fields are set directly here rather than through the properties, so no change
             // notifications are raised.
-            _temperature = System.Math.Clamp(device.LastState.Temperature, 16, 30);
+            _temperature = System.Math.Clamp(device.LastState.Temperature, AppConstants.AcMinTemperature, AppConstants.AcMaxTemperature);
             // A stored number with no matching enum member falls back to Auto rather than becoming
             // an undefined enum value.
             _selectedMode = System.Enum.IsDefined(typeof(AcMode), device.LastState.Mode)
@@ -121,8 +122,8 @@ public class AirConditionerViewModel : BaseViewModel
         TurnOffCommand = new AsyncRelayCommand(() => SendSimpleCommandAsync("turnOff"), () => !IsBusy);
         SendSettingsCommand = new AsyncRelayCommand(SendSetAllAsync, () => !IsBusy);
         // The guard stops at the bounds, and the Temperature setter clamps as well.
-        IncreaseTemperatureCommand = new RelayCommand(() => { if (Temperature < 30) Temperature++; });
-        DecreaseTemperatureCommand = new RelayCommand(() => { if (Temperature > 16) Temperature--; });
+        IncreaseTemperatureCommand = new RelayCommand(() => { if (Temperature < AppConstants.AcMaxTemperature) Temperature++; });
+        DecreaseTemperatureCommand = new RelayCommand(() => { if (Temperature > AppConstants.AcMinTemperature) Temperature--; });
     }
 
     private async System.Threading.Tasks.Task SendSimpleCommandAsync(string command)

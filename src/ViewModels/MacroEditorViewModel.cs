@@ -229,7 +229,7 @@ public class MacroEditorViewModel : BaseViewModel, IDisposable
         get => _acTemperature;
         set
         {
-            if (SetProperty(ref _acTemperature, Math.Clamp(value, 16, 30)))
+            if (SetProperty(ref _acTemperature, Math.Clamp(value, AppConstants.AcMinTemperature, AppConstants.AcMaxTemperature)))
             {
                 UpdateAcCommandString();
             }
@@ -401,8 +401,8 @@ public class MacroEditorViewModel : BaseViewModel, IDisposable
         SelectTvCommandCommand = new RelayCommand<object>(SelectTvCommand);
         EditStepCommand = new RelayCommand<object>(EditStep, _ => CanEdit);
 
-        AcIncreaseTempCommand = new RelayCommand(() => { if (AcTemperature < 30) AcTemperature++; });
-        AcDecreaseTempCommand = new RelayCommand(() => { if (AcTemperature > 16) AcTemperature--; });
+        AcIncreaseTempCommand = new RelayCommand(() => { if (AcTemperature < AppConstants.AcMaxTemperature) AcTemperature++; });
+        AcDecreaseTempCommand = new RelayCommand(() => { if (AcTemperature > AppConstants.AcMinTemperature) AcTemperature--; });
     }
 
     private void BuildDeviceLists()
