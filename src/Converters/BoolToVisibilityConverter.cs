@@ -15,9 +15,7 @@ namespace SwitchBotWin.Converters
         {
             bool boolValue = value is bool b && b;
             string? param = parameter as string;
-            bool inverse = param != null &&
-                (param.Equals("Inverse", StringComparison.OrdinalIgnoreCase) ||
-                 param.Equals("inverse", StringComparison.OrdinalIgnoreCase));
+            bool inverse = param != null && param.Equals("Inverse", StringComparison.OrdinalIgnoreCase);
             return (inverse ? !boolValue : boolValue) ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -25,9 +23,7 @@ namespace SwitchBotWin.Converters
         {
             bool visible = value is Visibility v && v == Visibility.Visible;
             string? param = parameter as string;
-            bool inverse = param != null &&
-                (param.Equals("Inverse", StringComparison.OrdinalIgnoreCase) ||
-                 param.Equals("inverse", StringComparison.OrdinalIgnoreCase));
+            bool inverse = param != null && param.Equals("Inverse", StringComparison.OrdinalIgnoreCase);
             return inverse ? !visible : visible;
         }
     }

@@ -338,8 +338,7 @@ namespace SwitchBotWin.Services
             {
                 // Returns the state of the first air conditioner in list order that has one, or
                 // null when none does.
-                var ac = _cache!.InfraredRemotes.Where(d => d.RemoteType == "Air Conditioner" && d.LastState != null).Select(d => d.LastState).FirstOrDefault();
-                return ac;
+                return _cache!.InfraredRemotes.Where(d => d.RemoteType == "Air Conditioner" && d.LastState != null).Select(d => d.LastState).FirstOrDefault();
             }
         }
 

@@ -658,8 +658,7 @@ public class MacroEditorViewModel : BaseViewModel, IDisposable
 
             AddCommandName = cmd;
             AddCommandParameter = param;
-            var opt = AvailableCommands.FirstOrDefault(c => c.Command == cmd && c.Parameter == param);
-            SelectedCommandItem = opt;
+            SelectedCommandItem = AvailableCommands.FirstOrDefault(c => c.Command == cmd && c.Parameter == param);
             OnPropertyChanged(nameof(SelectedCommandString));
         }
     }

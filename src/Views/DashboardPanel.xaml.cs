@@ -386,8 +386,8 @@ public partial class DashboardPanel : UserControl
             return;
         }
 
-        var transosedPos = e.GetPosition(itemsControl);
-        _deviceAdornerManager.UpdateDragPosition(transosedPos);
+        var mousePos = e.GetPosition(itemsControl);
+        _deviceAdornerManager.UpdateDragPosition(mousePos);
 
         // The slot is stored, not only drawn, because Drop uses this last computed value instead
         // of recomputing it.

@@ -160,17 +160,16 @@ public partial class MacroEditorPanel : UserControl
         _adornerManager.UpdateDragPosition(mousePos);
 
         // ドロップ位置を計算し、挿入線で可視化
-        int insertIndex = GetClosestItemIndex(itemsControl, e.GetPosition(itemsControl));
+        int insertIndex = GetClosestItemIndex(itemsControl, mousePos);
         if (insertIndex >= 0)
         {
             if (itemsControl.ItemContainerGenerator.ContainerFromIndex(insertIndex) is UIElement element)
             {
                 // ItemsControl に対する相対座標
                 Point pos = element.TransformToAncestor(itemsControl).Transform(new Point(0, 0));
-                Point mousePosInList = e.GetPosition(itemsControl);
 
                 double centerY = pos.Y + element.RenderSize.Height / 2;
-                double lineY = mousePosInList.Y > centerY ? (pos.Y + element.RenderSize.Height) : pos.Y;
+                double lineY = mousePos.Y > centerY ? (pos.Y + element.RenderSize.Height) : pos.Y;
 
                 Point start = new Point(0, lineY);
                 Point end = new Point(itemsControl.ActualWidth, lineY);
