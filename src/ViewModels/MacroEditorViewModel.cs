@@ -23,7 +23,6 @@ public class MacroEditorViewModel : BaseViewModel, IDisposable
     private readonly IMacroManager _macroManager;
     private readonly IDeviceManager _deviceManager;
     private System.Windows.Threading.DispatcherTimer? _saveDebounceTimer;
-    private readonly Action<string>? _onStatusUpdate;
     private Macro _macro;
 
     // ────────────────────────────────────────────────

@@ -29,7 +29,6 @@ namespace SwitchBotWin.ViewModels
         private readonly IMacroManager _macroManager;
         private readonly IDeviceManager _deviceManager;
         private readonly IDialogService _dialogService;
-        private readonly Action<string> _onStatusUpdate;
 
         /// <summary>
         /// Remembers the last filter passed to ApplyFilter, so reloads and update events reapply
