@@ -648,7 +648,7 @@ public class MacroEditorViewModel : BaseViewModel, IDisposable
             var cmd = parts[0];
             var param = parts.Length > 1 ? parts[1] : "default";
             
-            // AC airstream turnOn block
+            // エアコン選択中の turnOn は、コントローラーの設定値から setAll を組み立てる
             if (IsAcSelected && cmd == "turnOn")
             {
                 UpdateAcCommandString();
