@@ -137,9 +137,9 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
         {
             try
             {
-                if (!System.IO.File.Exists(CountFilePath)) return;
+                if (!File.Exists(CountFilePath)) return;
                 // FileHelper 共通 retry を使用
-                var json = FileHelper.ExecuteWithFileRetry(() => System.IO.File.ReadAllText(CountFilePath, Encoding.UTF8));
+                var json = FileHelper.ExecuteWithFileRetry(() => File.ReadAllText(CountFilePath, Encoding.UTF8));
                 var doc  = JsonSerializer.Deserialize<JsonElement>(json);
                 var date = DateTime.Parse(doc.GetProperty("date").GetString()!).Date;
                 if (date == DateTime.UtcNow.Date)
@@ -203,17 +203,17 @@ public class SwitchBotApiClient : Interfaces.ISwitchBotApiClient, IDisposable
         catch { }
     }
 
-    private void UpdateRateLimitFromHeaders(System.Net.Http.HttpResponseMessage response)
+    private void UpdateRateLimitFromHeaders(HttpResponseMessage response)
     {
         lock (_rateLimitLock)
         {
             // Only the first header value is used, and a missing or non-integer header leaves the
             // stored figure unchanged.
             if (response.Headers.TryGetValues("X-Rate-Limit-Remaining", out var remaining)
-                && int.TryParse(System.Linq.Enumerable.FirstOrDefault(remaining), out var r))
+                && int.TryParse(remaining.FirstOrDefault(), out var r))
                 _remainingApiCalls = r;
             if (response.Headers.TryGetValues("X-Rate-Limit-Limit", out var limit)
-                && int.TryParse(System.Linq.Enumerable.FirstOrDefault(limit), out var l))
+                && int.TryParse(limit.FirstOrDefault(), out var l))
                 _dailyApiLimit = l;
         }
     }
